@@ -17,12 +17,12 @@ namespace Zenterex.Tools
 
         public static void FindReferences(string assemblyPath, TypeFilter typeFilter)
         {   
-            AssemblyDefinition assembly = AssemblyFactory.GetAssembly(assemblyPath);
+            AssemblyDefinition assembly = AssemblyDefinition.ReadAssembly(assemblyPath);
 
             foreach (ModuleDefinition module in assembly.Modules)
             {
                 Console.WriteLine("Processing module [" + module.Name + "]");
-                foreach (TypeDefinition typeDefinition in module.Types)
+                foreach (TypeDefinition typeDefinition in module.GetTypes())
                 {
                     ProcessType(typeDefinition, typeFilter);
                 }
@@ -33,10 +33,6 @@ namespace Zenterex.Tools
         {
             Console.WriteLine("Processing type [" + typeDefinition.FullName + "]");
             foreach (MethodDefinition methodDefinition in typeDefinition.Methods)
-            {
-                ProcessMethod(methodDefinition, typeFilter);
-            }
-            foreach (MethodDefinition methodDefinition in typeDefinition.Constructors)
             {
                 ProcessMethod(methodDefinition, typeFilter);
             }
