@@ -98,30 +98,30 @@ namespace Zenterex.Tools
         private static void AddToReferences(MethodDefinition methodDefinition, string assemblyName, string declaringTypeName, string refName)
         {
             Reference r = new Reference(assemblyName, declaringTypeName, refName);
-            Dictionary<string, List<Reference>> module;
-            if (references.TryGetValue(assemblyName, out module))
+            Dictionary<string, List<Reference>> typeRefs;
+            if (references.TryGetValue(assemblyName, out typeRefs))
             {
-                List<Reference> type;
-                if (module.TryGetValue(declaringTypeName, out type))
+                List<Reference> refs;
+                if (typeRefs.TryGetValue(declaringTypeName, out refs))
                 {
                     // Contains relies on Reference.Equals, which compares all three strings.
-                    if( !type.Contains(r) )
-                        type.Add(r);
+                    if( !refs.Contains(r) )
+                        refs.Add(r);
                 }
                 else
                 {
-                    type = new List<Reference>();
-                    type.Add(r);
-                    module[declaringTypeName] = type;
+                    refs = new List<Reference>();
+                    refs.Add(r);
+                    typeRefs[declaringTypeName] = refs;
                 }
             }
             else
             {
-                module = new Dictionary<string, List<Reference>>();
-                List<Reference> type = new List<Reference>();
-                type.Add(r);
-                module[declaringTypeName] = type;
-                references[assemblyName] = module;
+                typeRefs = new Dictionary<string, List<Reference>>();
+                List<Reference> refs = new List<Reference>();
+                refs.Add(r);
+                typeRefs[declaringTypeName] = refs;
+                references[assemblyName] = typeRefs;
             }
 
             List<Reference> mref;
